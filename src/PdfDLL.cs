@@ -16,13 +16,18 @@ namespace PDFManager
     /// </summary>
     [Guid("D40E31AF-9D35-424D-BA7A-374A51C76429")]
     [ClassInterface(ClassInterfaceType.AutoDual)]
-    public class PdfDLL
+    public class PdfDLL : IPdfDLL
     {
         /// <summary>
         /// COM activation needs a public parameterless constructor; every member is static, so the
         /// instance only serves as the COM entry point.
         /// </summary>
         public PdfDLL() { }
+
+        void IPdfDLL.EnumeratePages(string pdfFile, string outPdfFile)
+        {
+            EnumeratePages(pdfFile, outPdfFile);
+        }
 
         /// <summary>
         /// Returns 0 when the file is missing or its extension is not .pdf, so callers cannot tell
@@ -631,7 +636,7 @@ namespace PDFManager
                         lst.SetListSymbol("•");
                         lst.IndentationLeft = 20f;
                         foreach (String item in items)
-                            lst.Add(@item);
+                            lst.Add(new ListItem(@item));
 
                         pdfDocument.Add(lst);
                     }

@@ -168,16 +168,16 @@ namespace PDFManager
                         y = y - assinaturas * 10;
                     }
                     string assinatura = "Assinatura " + assinaturas.ToString();                    
-                    sap.Layer2Font = new Font(Font.FontFamily.HELVETICA, 7);
+                    sap.Layer2Font = new Font(Font.HELVETICA, 7);
                     sap.Layer2Text = sb.ToString();
                     // The field name "Assinatura n" must be unique in the document, so the count
                     // must match the signatures already present.
                     sap.SetVisibleSignature(new iTextSharp.text.Rectangle(x, y - mult, 290, y), paginas, assinatura);
-                    sap.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+                    sap.Render = PdfSignatureAppearance.SignatureRender.Description;
 
                     // SignDetached writes and closes the output; the finally block closes the same
                     // objects again afterwards.
-                    MakeSignature.SignDetached(sap, pks, chain, null, null, null, 0, CryptoStandard.CMS);
+                    MakeSignature.SignDetached(sap, pks, chain, null, null, null, 0, CryptoStandard.Cms);
                 }
                 catch (Exception e)
                 {
