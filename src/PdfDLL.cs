@@ -627,7 +627,7 @@ namespace PDFManager
                     p = new Paragraph(new Chunk("ÍNDICE", output));
                     p.Alignment = 1;
                     pdfDocument.Add(p);
-                    iTextSharp.text.List lst = new iTextSharp.text.List(true, 20f);
+                    iTextSharp.text.List lst = new iTextSharp.text.List(false, 20f);
 
                     // An empty array skips the list, leaving only the header; a null items array
                     // throws and ends in the generic failure message.
