@@ -51,6 +51,13 @@ namespace Example
                     case "CertData":
                         Console.WriteLine(iTextClass.CertData(Pfx(a[0], a[1]), a[2]));
                         break;
+                    case "TryConnect":
+                        Console.WriteLine(new DB(a[0], a[1], a[2]).TryConnect());
+                        break;
+                    case "GetEmpresa":
+                        EmpresasViewModel empresa = new Empresas(a[0], a[1], a[2]).GetEmpresa(a[3]);
+                        Console.WriteLine(empresa.EMP_CNPJ + "|" + empresa.EMP_NOME);
+                        break;
                     default:
                         Console.Error.WriteLine("usage: Example.exe METHOD ARGUMENTS... (see README.md)");
                         return 2;

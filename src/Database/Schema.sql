@@ -1,0 +1,19 @@
+-- The table and procedure that Model.Empresas queries, in the database SELVANOR that Model.DB
+-- connects to.
+CREATE TABLE TB_EMP_EMPRESA (
+    EMP_CNPJ VARCHAR(18) NOT NULL PRIMARY KEY,
+    EMP_NOME VARCHAR(100) NOT NULL,
+    EMP_LOGOTIPO VARBINARY(MAX) NULL
+);
+GO
+
+-- @TIPO 'L' selects the company's logo.
+CREATE PROCEDURE dbo.SP_EMP_LOGOMARCA
+    @EMP_CNPJ VARCHAR(18),
+    @TIPO CHAR(1)
+AS
+BEGIN
+    IF @TIPO = 'L'
+        SELECT EMP_LOGOTIPO FROM TB_EMP_EMPRESA WHERE EMP_CNPJ = @EMP_CNPJ;
+END
+GO
