@@ -24,6 +24,9 @@ namespace PDFManager
         /// </summary>
         public PdfDLL() { }
 
+        /// <summary>
+        /// COM callers bound to IPdfDLL reach the static EnumeratePages through this.
+        /// </summary>
         void IPdfDLL.EnumeratePages(string pdfFile, string outPdfFile)
         {
             EnumeratePages(pdfFile, outPdfFile);

@@ -68,10 +68,9 @@ namespace SqlServer
                             loggedIn = Login(message, answer, ref packetSize);
                         else if (type == 3 && loggedIn)
                             Rpc(message, answer);
-                        else if (type != 6)
+                        else
                             Error(answer, 50000, 16, "Only the statements of Model.Empresas are answered here.", 0xFD);
-                        if (type != 6)
-                            Send(stream, answer.ToArray(), packetSize);
+                        Send(stream, answer.ToArray(), packetSize);
                     }
                 }
                 catch (IOException)
@@ -304,8 +303,8 @@ namespace SqlServer
             }
 
             /// <summary>
-            /// A parameter's type and value: only nvarchar and varchar are read, and anything else
-            /// ends the parameters.
+            /// A parameter's type and value: only nvarchar and varchar of up to 8000 bytes are read,
+            /// and anything else ends the parameters.
             /// </summary>
             public string Value()
             {
@@ -315,26 +314,12 @@ namespace SqlServer
                     position = data.Length;
                     return null;
                 }
-                Encoding encoding = type == 0xE7 ? Encoding.Unicode : Varchar;
-                bool plp = UShort() == 0xFFFF;
-                Skip(5);
-                MemoryStream value = new MemoryStream();
-                if (plp)
-                {
-                    Skip(8);
-                    for (int chunk; (chunk = BitConverter.ToInt32(data, position)) > 0; position += chunk)
-                        value.Write(data, position += 4, chunk);
-                    Skip(4);
-                }
-                else
-                {
-                    int length = UShort();
-                    if (length == 0xFFFF)
-                        return null;
-                    value.Write(data, position, length);
-                    Skip(length);
-                }
-                return encoding.GetString(value.ToArray());
+                Skip(7);
+                int length = UShort();
+                if (length == 0xFFFF)
+                    return null;
+                Skip(length);
+                return (type == 0xE7 ? Encoding.Unicode : Varchar).GetString(data, position - length, length);
             }
         }
     }
