@@ -19,13 +19,14 @@ namespace PDFManager.Tests
     public sealed class StandIn : IDisposable
     {
         public const string Cnpj = "12345678000190";
+        public const string NoLogoCnpj = "98765432000110";
         private readonly Process process;
 
         public StandIn()
         {
             string folder = Helpers.NewFolder();
             File.WriteAllBytes(Path.Combine(folder, "logo.png"), Helpers.MakeLogo());
-            File.WriteAllText(Path.Combine(folder, "empresas.txt"), Cnpj + ";Empresa Exemplo Ltda;logo.png\n");
+            File.WriteAllText(Path.Combine(folder, "empresas.txt"), Cnpj + ";Empresa Exemplo Ltda;logo.png\n" + NoLogoCnpj + ";Sem Logo Ltda;\n");
             ProcessStartInfo start = new ProcessStartInfo("mono", "SqlServer.exe 0 sa segredo \"" + Path.Combine(folder, "empresas.txt") + "\"");
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
@@ -75,15 +76,18 @@ namespace PDFManager.Tests
         }
 
         [Fact]
-        public void GetEmpresa_reads_the_company_and_gives_the_empty_view_model_for_an_unknown_CNPJ()
+        public void One_Empresas_reads_company_and_logo_in_turn_with_an_empty_view_model_or_null_for_what_is_missing()
         {
-            EmpresasViewModel found = new Empresas(standIn.Server, "sa", "segredo").GetEmpresa(StandIn.Cnpj);
-            EmpresasViewModel unknown = new Empresas(standIn.Server, "sa", "segredo").GetEmpresa("00000000000000");
+            Empresas empresas = new Empresas(standIn.Server, "sa", "segredo");
+            EmpresasViewModel found = empresas.GetEmpresa(StandIn.Cnpj);
+            EmpresasViewModel unknown = empresas.GetEmpresa("00000000000000");
 
             Assert.Equal(StandIn.Cnpj, found.EMP_CNPJ);
             Assert.Equal("Empresa Exemplo Ltda", found.EMP_NOME);
             Assert.Null(unknown.EMP_CNPJ);
             Assert.Null(unknown.EMP_NOME);
+            Assert.NotEmpty(empresas.GetLogoEmpresa(StandIn.Cnpj));
+            Assert.Null(empresas.GetLogoEmpresa(StandIn.NoLogoCnpj));
         }
 
         [Fact]

@@ -19,7 +19,7 @@ namespace PDFManager.Model
             // When no row matches, the caller gets this empty view model, never null.
             EmpresasViewModel retorno = new EmpresasViewModel();
 
-            using (conexao)
+            try
             {
                 //Pega os dados gerais das empresas
                 StringBuilder sql = new StringBuilder();
@@ -46,6 +46,10 @@ namespace PDFManager.Model
                     }
                 }
             }
+            finally
+            {
+                conexao.Close();
+            }
 
             return retorno;
         }
@@ -58,7 +62,7 @@ namespace PDFManager.Model
             // Stays null when the procedure returns no rows.
             byte[] logo = null;
 
-            using (conexao)
+            try
             {
                 StringBuilder sql = new StringBuilder();
 
@@ -76,11 +80,15 @@ namespace PDFManager.Model
                 {
                     while (rdr.Read())
                     {
-                        // A NULL EMP_LOGOTIPO makes this cast throw InvalidCastException. With
-                        // several rows, the last logo wins.
-                        logo = (byte[])rdr["EMP_LOGOTIPO"];
+                        // A NULL EMP_LOGOTIPO gives no logo (null). With several rows, the last
+                        // logo wins.
+                        logo = rdr["EMP_LOGOTIPO"] as byte[];
                     }
                 }
+            }
+            finally
+            {
+                conexao.Close();
             }
 
             return logo;

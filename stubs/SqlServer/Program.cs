@@ -4,7 +4,7 @@
 // password on its command line, and the two statements that Model.Empresas sends, answered from
 // the rows of a data file. Usage: SqlServer.exe PORT LOGIN PASSWORD DATAFILE (port 0 takes a free
 // one); it prints "listening on 127.0.0.1:PORT" once ready. Each line of the data file is
-// "CNPJ;NAME;LOGO FILE", the logo file named relative to the data file.
+// "CNPJ;NAME;LOGO FILE", the logo file named relative to the data file; an empty one is a NULL logo.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,7 +36,7 @@ namespace SqlServer
             string folder = Path.GetDirectoryName(Path.GetFullPath(args[3]));
             rows = File.ReadAllLines(args[3]).Where(line => line.Trim() != "")
                 .Select(line => line.Split(';'))
-                .Select(row => new[] { row[0], row[1], Path.Combine(folder, row[2]) }).ToList();
+                .Select(row => new[] { row[0], row[1], row[2] == "" ? "" : Path.Combine(folder, row[2]) }).ToList();
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             listener.Start();
@@ -219,8 +219,11 @@ namespace SqlServer
                 answer.Bytes(0x81).UShort(1).Int(0).UShort(1).Bytes(0xA5).UShort(0xFFFF).BVarchar("EMP_LOGOTIPO");
                 foreach (string[] row in found)
                 {
-                    byte[] logo = File.ReadAllBytes(row[2]);
-                    answer.Bytes(0xD1).Long(logo.Length).Int(logo.Length).Bytes(logo).Int(0);
+                    byte[] logo = row[2] == "" ? null : File.ReadAllBytes(row[2]);
+                    if (logo == null)
+                        answer.Bytes(0xD1).Long(-1);
+                    else
+                        answer.Bytes(0xD1).Long(logo.Length).Int(logo.Length).Bytes(logo).Int(0);
                 }
             }
             else
