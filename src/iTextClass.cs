@@ -230,7 +230,8 @@ namespace PDFManager
                 {
                     try
                     {
-                        PdfStamper stamper = new PdfStamper(reader, fout);
+                        // Append mode keeps the certificate signatures already in the file valid.
+                        PdfStamper stamper = new PdfStamper(reader, fout, '\0', true);
                         try
                         {
                             BaseFont bf = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, BaseFont.NOT_EMBEDDED);

@@ -107,6 +107,12 @@ namespace PDFManager.Tests
             Assert.Equal(692, Helpers.LineY(last, 21, "Assinado com chave de acesso de "));
             Assert.Contains("(Pág. 3/3)Tj", last);
             Assert.False(File.Exists(Out("notes-out.pdf")));
+
+            iTextClass.SignPdfCert(Helpers.MakeCertificate("EMPRESA TESTE:12345678000190"), pdf, Out("cert.pdf"), null, false, 0, "ANX42", "02/02/2026");
+            Assert.Null(Helpers.CloseMessageBox(() => PdfDLL.SignPdfWithKey(standIn.Server, "sa", "segredo", StandIn.Cnpj, false, 1, "Fulano de Tal", "KEY9", "01/01/2026", "02/02/2026", "ANX42", Out("cert.pdf"), Out("both.pdf"))));
+            reader = new PdfReader(Out("both.pdf"));
+            Assert.Contains("(Chave de Acesso: KEY9)Tj", Helpers.PageText(reader, 2));
+            Assert.True(reader.AcroFields.VerifySignature("Assinatura 1").Verify(), "the key signing broke the certificate signature");
         }
 
         [Fact]
