@@ -115,6 +115,7 @@ namespace PDFManager
                 {
                     // Removes the partial output so a failed run does not leave a truncated PDF
                     // that looks valid.
+                    pdfStream.Close();
                     File.Delete(outPdfFile);
                     MessageBox.Show(ex.Message, "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
@@ -190,6 +191,7 @@ namespace PDFManager
                 }
                 catch (Exception ex)
                 {
+                    pdfStream.Close();
                     File.Delete(outPdfFile);
                     MessageBox.Show(ex.Message, "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
@@ -258,6 +260,7 @@ namespace PDFManager
                 }
                 catch (Exception ex)
                 {
+                    pdfStream.Close();
                     File.Delete(outPdfFile);
                     MessageBox.Show(ex.Message, "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
@@ -548,6 +551,7 @@ namespace PDFManager
                 }
                 catch (Exception ex)
                 {
+                    pdfStream.Close();
                     File.Delete(outPdfFile);
                     MessageBox.Show(ex.Message + " (DLL)", "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }

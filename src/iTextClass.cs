@@ -328,8 +328,9 @@ namespace PDFManager
                     }
                     catch (Exception e)
                     {
-                        // On a stamping failure the output is deleted and a message is shown, but
-                        // the method still returns normally.
+                        // On a stamping failure the output is closed and deleted and a message is
+                        // shown, but the method still returns normally.
+                        fout.Close();
                         File.Delete(outPdfFile);
                         MessageBox.Show(e.Message + " (DLL)", "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
