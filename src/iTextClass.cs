@@ -182,7 +182,10 @@ namespace PDFManager
                 catch (Exception e)
                 {
 
-                    // A failed signing leaves no partial output file behind.
+                    // A failed signing leaves no partial output file behind: the output is closed
+                    // first, and the stamper, which cannot close unsigned, is not closed below.
+                    fout.Close();
+                    stamper = null;
                     File.Delete(outPdfFile);
                     throw new Exception(e.Message);
                 }

@@ -31,6 +31,11 @@ namespace PDFManager.Tests
             Assert.Equal(new[] { "Assinatura 2" }, fields.GetSignatureNames());
             Assert.True(fields.VerifySignature("Assinatura 2").Verify());
             Assert.Equal(new float[] { 3, 21, 592, 290, 632 }, fields.GetFieldPositions("Assinatura 2"));
+
+            string failed = Path.Combine(folder, "failed.pdf");
+            System.Exception error = Assert.ThrowsAny<System.Exception>(() => iTextClass.SignPdfCert(certificate, pdf, failed, System.Text.Encoding.ASCII.GetBytes("not an image"), true, 1, "ANX42", "02/02/2026"));
+            Assert.Contains("not a recognized imageformat", error.Message);
+            Assert.False(File.Exists(failed));
         }
 
         [Fact]
