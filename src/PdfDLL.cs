@@ -580,7 +580,7 @@ namespace PDFManager
             [MarshalAs(UnmanagedType.LPWStr)] String linha3,
             [MarshalAs(UnmanagedType.LPWStr)] String linha4,
             [MarshalAs(UnmanagedType.LPWStr)] String outPdfFile,
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr, SizeParamIndex = 1)]
+            [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_BSTR)]
         String[] items)
         {
             /// Operation source file
