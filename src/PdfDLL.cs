@@ -333,6 +333,7 @@ namespace PDFManager
             // Passing true to Find keeps only certificates valid right now, so expired or not yet
             // valid ones never reach the selection dialog.
             X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            store.Close();
             X509Certificate2Collection result = new X509Certificate2Collection();
 
             // An empty usuario leaves the list empty, so the dialog opens with nothing to pick and

@@ -179,7 +179,7 @@ namespace PDFManager
                     // objects again afterwards.
                     MakeSignature.SignDetached(sap, pks, chain, null, null, null, 0, CryptoStandard.Cms);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 
                     // A failed signing leaves no partial output file behind: the output is closed
@@ -187,7 +187,7 @@ namespace PDFManager
                     fout.Close();
                     stamper = null;
                     File.Delete(outPdfFile);
-                    throw new Exception(e.Message);
+                    throw;
                 }
                 finally
                 {
