@@ -462,7 +462,8 @@ namespace PDFManager
                 /// Edit and save a existing PDF using iTextSharp library
                 try
                 {
-                    using (PdfStamper pdfStamper = new PdfStamper(pdfReader, pdfStream))
+                    // Append mode keeps the certificate signatures already in the file valid.
+                    using (PdfStamper pdfStamper = new PdfStamper(pdfReader, pdfStream, '\0', true))
                     {
                         /// Simple text to watermark
                         BaseFont bf = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);

@@ -98,11 +98,12 @@ namespace PDFManager.Tests
         }
 
         [Fact]
-        public void Without_a_new_page_the_key_block_goes_on_the_last_page_in_the_slot_after_the_signatures_given()
+        public void Without_a_new_page_the_key_block_goes_on_the_last_page_in_the_slot_after_the_signatures_given_and_keeps_them_valid()
         {
             string pdf = Helpers.MakePdf(folder, 2);
             Assert.Null(Helpers.CloseMessageBox(() => PdfDLL.SignPdfWithKeyOld(pdf, Out("first.pdf"), null, false, 0, "U001", "Fulano", "K", "d", "d", "A")));
-            Assert.Null(Helpers.CloseMessageBox(() => PdfDLL.SignPdfWithKeyOld(pdf, Out("second.pdf"), null, false, 1, "U001", "Fulano", "K", "d", "d", "A")));
+            iTextClass.SignPdfCert(Helpers.MakeCertificate("EMPRESA TESTE:12345678000190"), pdf, Out("cert.pdf"), null, false, 0, "A", "d");
+            Assert.Null(Helpers.CloseMessageBox(() => PdfDLL.SignPdfWithKeyOld(Out("cert.pdf"), Out("second.pdf"), null, false, 1, "U001", "Fulano", "K", "d", "d", "A")));
 
             PdfReader first = new PdfReader(Out("first.pdf"));
             PdfReader second = new PdfReader(Out("second.pdf"));
@@ -110,6 +111,7 @@ namespace PDFManager.Tests
             Assert.DoesNotContain("Assinado com chave", Helpers.PageText(first, 1));
             Assert.Equal(692, Helpers.LineY(Helpers.PageText(first, 2), 21, "Assinado com chave de acesso de "));
             Assert.Equal(632, Helpers.LineY(Helpers.PageText(second, 2), 21, "Assinado com chave de acesso de "));
+            Assert.True(second.AcroFields.VerifySignature("Assinatura 1").Verify(), "the key signing broke the certificate signature");
         }
     }
 }
