@@ -506,7 +506,7 @@ namespace PDFManager
                             pdfContent.ShowTextAligned(Element.ALIGN_LEFT, "Data do Anexo: " + anexo_data, boderWidth + 101, topMargin - 20f, 0);
                             pdfContent.ShowTextAligned(Element.ALIGN_LEFT, "Chave do Anexo: " + anexo_chave, boderWidth + 101, topMargin - 40f, 0);
                             pdfContent.SetFontAndSize(bf, 9);
-                            pdfContent.ShowTextAligned(Element.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Classes.Constants.url_validation, 21f, topMargin - 60f, 0);
+                            pdfContent.ShowTextAligned(Element.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Classes.Constants.url_validation, boderWidth, topMargin - 60f, 0);
                             pdfContent.EndText();
                             pdfContent.SetColorStroke(color);
                             // The separator line sits 120 points below the top, under the 70 point
@@ -630,11 +630,10 @@ namespace PDFManager
                                                           linha3 + Environment.NewLine +
                                                           linha4 + Environment.NewLine, output));
 
-                    // An alignment of 1 is centered.
-                    p.Alignment = 1;
+                    p.Alignment = Element.ALIGN_CENTER;
                     pdfDocument.Add(p);
                     p = new Paragraph(new Chunk("ÍNDICE", output));
-                    p.Alignment = 1;
+                    p.Alignment = Element.ALIGN_CENTER;
                     pdfDocument.Add(p);
                     iTextSharp.text.List lst = new iTextSharp.text.List(false, 20f);
 

@@ -115,7 +115,7 @@ namespace PDFManager
 
                         Image tinta = new BarcodeQRCode(Constants.url_validation + "?txtChave=" + anexo_chave, 100, 100, null).GetImage();
                         tinta.ScaleAbsolute(70, 70);
-                        tinta.SetAbsolutePosition(r.Width - 21 - 70, y - 50);
+                        tinta.SetAbsolutePosition(r.Width - x - 70, y - 50);
                         cb.AddImage(tinta);
 
                         cb.BeginText();
@@ -126,7 +126,7 @@ namespace PDFManager
                         cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave do Anexo: " + anexo_chave, x + 101, y - 40, 0);
 
                         cb.SetFontAndSize(bf, 10);                        
-                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Constants.url_validation, 21, y - 60, 0);
+                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Constants.url_validation, x, y - 60, 0);
 
                         cb.EndText();
 
@@ -263,7 +263,7 @@ namespace PDFManager
 
                                 Image tinta = new BarcodeQRCode(Constants.url_validation + "?txtChave=" + anexo_chave, 100, 100, null).GetImage();
                                 tinta.ScaleAbsolute(70, 70);
-                                tinta.SetAbsolutePosition(r.Width - 21 - 70, y - 50);
+                                tinta.SetAbsolutePosition(r.Width - x - 70, y - 50);
                                 cb.AddImage(tinta);
 
                                 cb.BeginText();
@@ -274,7 +274,7 @@ namespace PDFManager
                                 cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave do Anexo: " + anexo_chave, x + 101, y - 40, 0);
 
                                 cb.SetFontAndSize(bf, 9);
-                                cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Constants.url_validation, 21, y - 60, 0);
+                                cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Constants.url_validation, x, y - 60, 0);
 
                                 cb.EndText();
 
