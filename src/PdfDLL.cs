@@ -90,9 +90,6 @@ namespace PDFManager
                     {
                         /// Simple text to watermark
                         BaseFont bf = BaseFont.CreateFont(BaseFont.TIMES_ROMAN, BaseFont.CP1252, false);
-                        // This value is never read; the position below uses fixed coordinates and
-                        // ignores page size.
-                        Single boderWidth = pdfReader.GetPageSize(1).GetTop(50);
                         // Fixed point at x 19, y 11 with a 90 degree angle, so the text runs
                         // upward along the left edge from the bottom.
                         float footerX = 19;
@@ -161,7 +158,6 @@ namespace PDFManager
                     {
                         /// Simple text to watermark
                         BaseFont bf = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
-                        Single boderWidth = pdfReader.GetPageSize(1).GetTop(50);
                         float footerX;
                         float footerY = 20f;
                         float footerMargin = 15;
@@ -169,8 +165,6 @@ namespace PDFManager
 
                         // Each page's right edge comes from its rotated size, so landscape or
                         // rotated pages still get the label inside their own right border.
-                        footerMargin = 15;
-
                         /// Write into PDF pages
                         for (Int32 i = 1; i <= numberOfPages; ++i)
                         {
@@ -315,8 +309,6 @@ namespace PDFManager
             System.IO.StreamWriter logfile = new System.IO.StreamWriter(@"C:\SELVANOR\Temp\Test1.txt", true);
             logfile.WriteLine("declarou imagem");
 
-            String cnpj_cpf = "";
-            String cert_ser = "";
             logfile.WriteLine("declarou strings");
 
             logfile.WriteLine("declarou CertData");
@@ -367,12 +359,10 @@ namespace PDFManager
                 // The returned data is expected to be pipe separated with at least three fields;
                 // fewer fields throw IndexOutOfRangeException.
                 string[] values = data.Split('|');
-                cnpj_cpf = values[0].ToString();
-                cert_ser = values[1].ToString();
 
                 // The third field must be non-empty; an empty one aborts the call with an
                 // exception that the caller must handle.
-                if (values[2].ToString() == "")
+                if (values[2] == "")
                     throw new Exception("CNPJ/CPF do certificado não retornado!");
             }
             
@@ -603,7 +593,6 @@ namespace PDFManager
                     PdfWriter pdfWriter = PdfWriter.GetInstance(pdfDocument, pdfStream);
                     BaseFont bf = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
                     Font output = new Font(bf, 12, Font.BOLD);
-                    Font output2 = new Font(bf, 10, Font.NORMAL);
 
                     /// Open document
                     pdfDocument.Open();
@@ -644,7 +633,7 @@ namespace PDFManager
                         lst.SetListSymbol("•");
                         lst.IndentationLeft = 20f;
                         foreach (String item in items)
-                            lst.Add(new ListItem(@item));
+                            lst.Add(new ListItem(item));
 
                         pdfDocument.Add(lst);
                     }

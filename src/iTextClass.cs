@@ -381,7 +381,7 @@ namespace PDFManager
             string[] cnValues = cn.Split(delimiters);
 
             if (cnValues.Length == 2)
-                return cnValues[1].ToString();
+                return cnValues[1];
 
             return "";
         }
