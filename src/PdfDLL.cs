@@ -102,8 +102,8 @@ namespace PDFManager
                             PdfContentByte pdfContent = pdfStamper.GetOverContent(i);
                             pdfContent.BeginText();
                             pdfContent.SetFontAndSize(bf, 6);
-                            String keyData = "Pág. " + i.ToString() + "/" + numberOfPages.ToString();
-                            pdfContent.ShowTextAligned(Element.ALIGN_LEFT, keyData, footerX, footerY, footerAngle);
+                            String pageLabel = "Pág. " + i.ToString() + "/" + numberOfPages.ToString();
+                            pdfContent.ShowTextAligned(Element.ALIGN_LEFT, pageLabel, footerX, footerY, footerAngle);
                             pdfContent.EndText();
                         }
                     }
@@ -176,9 +176,9 @@ namespace PDFManager
                             pdfContent.SetFontAndSize(bf, 6);
                             // A null or empty prefix gives "PÁGINA: 1 DE 3"; otherwise "prefix -
                             // PÁGINA: 1 DE 3".
-                            String keyData = !String.IsNullOrEmpty(text) ? text + " - "  : "";
-                            keyData = keyData + "PÁGINA: " + i.ToString() + " DE " + numberOfPages.ToString();
-                            pdfContent.ShowTextAligned(Element.ALIGN_LEFT, keyData, footerX, footerY, footerAngle);
+                            String pageLabel = !String.IsNullOrEmpty(text) ? text + " - "  : "";
+                            pageLabel = pageLabel + "PÁGINA: " + i.ToString() + " DE " + numberOfPages.ToString();
+                            pdfContent.ShowTextAligned(Element.ALIGN_LEFT, pageLabel, footerX, footerY, footerAngle);
                             pdfContent.EndText();
                         }
                     }
@@ -483,12 +483,12 @@ namespace PDFManager
                             if (img != null) 
                                 pdfContent.AddImage(img);
 
-                            Image img1 = new iTextSharp.text.pdf.BarcodeQRCode(Classes.Constants.url_validation + "?txtChave=" + anexo_chave, 100, 100, null).GetImage();
-                            img1.ScaleAbsolute(70, 70);
+                            Image qrCode = new iTextSharp.text.pdf.BarcodeQRCode(Classes.Constants.url_validation + "?txtChave=" + anexo_chave, 100, 100, null).GetImage();
+                            qrCode.ScaleAbsolute(70, 70);
                             // The QR code is aligned to the right border: on a 595 point page the
                             // x position is 595 - 21 - 70 = 504.
-                            img1.SetAbsolutePosition(pageSize.Width - boderWidth - 70, topMargin - 50);
-                            pdfContent.AddImage(img1);
+                            qrCode.SetAbsolutePosition(pageSize.Width - boderWidth - 70, topMargin - 50);
+                            pdfContent.AddImage(qrCode);
 
                             pdfContent.BeginText();
                             pdfContent.SetFontAndSize(bf, 12);
@@ -520,14 +520,14 @@ namespace PDFManager
 
                         // Draws on the last page, which is the new signature page when nova_pagina
                         // is true, or the document's last page otherwise.
-                        PdfContentByte pdfContent2 = pdfStamper.GetOverContent(numberOfPages);
-                        pdfContent2.BeginText();
-                        pdfContent2.SetFontAndSize(bf, 9);
-                        pdfContent2.ShowTextAligned(Element.ALIGN_LEFT, "Assinado com chave de acesso de ", boderWidth, keyData_y, 0);
-                        pdfContent2.ShowTextAligned(Element.ALIGN_LEFT, usuario_nome + " " + usuario, boderWidth, keyData_y - 10, 0);
-                        pdfContent2.ShowTextAligned(Element.ALIGN_LEFT, "Chave de Acesso: " + chave, boderWidth, keyData_y - 20, 0);
-                        pdfContent2.ShowTextAligned(Element.ALIGN_LEFT, "Data da Chave: " + chave_data, boderWidth, keyData_y - 30, 0);
-                        pdfContent2.EndText();
+                        PdfContentByte signatureContent = pdfStamper.GetOverContent(numberOfPages);
+                        signatureContent.BeginText();
+                        signatureContent.SetFontAndSize(bf, 9);
+                        signatureContent.ShowTextAligned(Element.ALIGN_LEFT, "Assinado com chave de acesso de ", boderWidth, keyData_y, 0);
+                        signatureContent.ShowTextAligned(Element.ALIGN_LEFT, usuario_nome + " " + usuario, boderWidth, keyData_y - 10, 0);
+                        signatureContent.ShowTextAligned(Element.ALIGN_LEFT, "Chave de Acesso: " + chave, boderWidth, keyData_y - 20, 0);
+                        signatureContent.ShowTextAligned(Element.ALIGN_LEFT, "Data da Chave: " + chave_data, boderWidth, keyData_y - 30, 0);
+                        signatureContent.EndText();
 
                         /// Write into PDF pages
                         for (Int32 i = 1; i <= numberOfPages; ++i)
@@ -592,7 +592,7 @@ namespace PDFManager
                     Document pdfDocument = new Document(iTextSharp.text.PageSize.A4, 25, 25, 30, 30);
                     PdfWriter pdfWriter = PdfWriter.GetInstance(pdfDocument, pdfStream);
                     BaseFont bf = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
-                    Font output = new Font(bf, 12, Font.BOLD);
+                    Font headerFont = new Font(bf, 12, Font.BOLD);
 
                     /// Open document
                     pdfDocument.Open();
@@ -617,11 +617,11 @@ namespace PDFManager
                     Paragraph p = new Paragraph(new Chunk(linha1 + Environment.NewLine +
                                                           linha2 + Environment.NewLine +
                                                           linha3 + Environment.NewLine +
-                                                          linha4 + Environment.NewLine, output));
+                                                          linha4 + Environment.NewLine, headerFont));
 
                     p.Alignment = Element.ALIGN_CENTER;
                     pdfDocument.Add(p);
-                    p = new Paragraph(new Chunk("ÍNDICE", output));
+                    p = new Paragraph(new Chunk("ÍNDICE", headerFont));
                     p.Alignment = Element.ALIGN_CENTER;
                     pdfDocument.Add(p);
                     iTextSharp.text.List lst = new iTextSharp.text.List(false, 20f);

@@ -71,7 +71,7 @@ namespace PDFManager
                 // With an A4 page of height 842, y = 792.
                 float y = r.GetTop(50);
                 float x = 21;
-                Image gif = null;
+                Image img = null;
                 try
                 {
                     X509CertificateParser cp = new X509CertificateParser();
@@ -98,9 +98,9 @@ namespace PDFManager
                     {
                         if (imagem != null)
                         {
-                            gif = iTextSharp.text.Image.GetInstance(new MemoryStream(imagem));
-                            gif.SetAbsolutePosition(x, y - 50);
-                            gif.ScaleAbsolute(100, 70);
+                            img = iTextSharp.text.Image.GetInstance(new MemoryStream(imagem));
+                            img.SetAbsolutePosition(x, y - 50);
+                            img.ScaleAbsolute(100, 70);
                         }
                         // The new page is inserted after the last one, and paginas then counts it
                         // so the numbering below includes it.
@@ -108,15 +108,15 @@ namespace PDFManager
                         BaseColor gris = new BaseColor(97, 123, 149);                        
                         stamper.InsertPage(paginas, r);
                         PdfContentByte cb = stamper.GetOverContent(paginas);
-                        if (gif != null)
+                        if (img != null)
                         {
-                            cb.AddImage(gif);
+                            cb.AddImage(img);
                         }
 
-                        Image tinta = new BarcodeQRCode(Constants.url_validation + "?txtChave=" + anexo_chave, 100, 100, null).GetImage();
-                        tinta.ScaleAbsolute(70, 70);
-                        tinta.SetAbsolutePosition(r.Width - x - 70, y - 50);
-                        cb.AddImage(tinta);
+                        Image qrCode = new BarcodeQRCode(Constants.url_validation + "?txtChave=" + anexo_chave, 100, 100, null).GetImage();
+                        qrCode.ScaleAbsolute(70, 70);
+                        qrCode.SetAbsolutePosition(r.Width - x - 70, y - 50);
+                        cb.AddImage(qrCode);
 
                         cb.BeginText();
                         cb.SetFontAndSize(bf, 14);
@@ -137,7 +137,7 @@ namespace PDFManager
                         cb.LineTo(r.Width - x, r.Height - 50 - 70);
                         cb.Stroke();
 
-                        float mov = 15; int pag = 0;
+                        float bottomMargin = 15; int rotation = 0;
                         // Numbers every page including the new one, 60 units from the right edge
                         // and 15 above the bottom.
                         for (int k = 1; k <= paginas; ++k)
@@ -148,7 +148,7 @@ namespace PDFManager
                             over.BeginText();
                             over.SetFontAndSize(bf, 6);
                             string text = "Pág. " + k.ToString() + "/" + paginas.ToString();
-                            over.ShowTextAligned(PdfContentByte.ALIGN_LEFT, text, x, mov, pag);
+                            over.ShowTextAligned(PdfContentByte.ALIGN_LEFT, text, x, bottomMargin, rotation);
                             over.EndText();
                         }
                     }
@@ -157,12 +157,12 @@ namespace PDFManager
 
                     assinaturas = assinaturas == 0 ? 1 : assinaturas + 1;
 
-                    float mult = 40;
+                    float signatureHeight = 40;
                     x = 21;
                     y = y - 60;
                     // For slot 2 on height 842: 792 - 60 - 80 - 20 = 632, and the box spans 592 to
                     // 632. Each later slot moves down 50 units.
-                    y = y - assinaturas * mult;
+                    y = y - assinaturas * signatureHeight;
                     if (assinaturas > 1)
                     {
                         y = y - assinaturas * 10;
@@ -172,7 +172,7 @@ namespace PDFManager
                     sap.Layer2Text = sb.ToString();
                     // The field name "Assinatura n" must be unique in the document, so the count
                     // must match the signatures already present.
-                    sap.SetVisibleSignature(new iTextSharp.text.Rectangle(x, y - mult, 290, y), paginas, assinatura);
+                    sap.SetVisibleSignature(new iTextSharp.text.Rectangle(x, y - signatureHeight, 290, y), paginas, assinatura);
                     sap.Render = PdfSignatureAppearance.SignatureRender.Description;
 
                     // SignDetached writes and closes the output; the finally block closes the same
@@ -241,30 +241,30 @@ namespace PDFManager
                             iTextSharp.text.Rectangle r = reader.GetPageSize(1);
                             float y = r.GetTop(50);
                             float x = 21;
-                            iTextSharp.text.Image gif = null;
+                            iTextSharp.text.Image img = null;
 
                             if (nova_pagina)
                             {
                                 if (imagem != null && imagem.Length > 0)
                                 {
-                                    gif = iTextSharp.text.Image.GetInstance(new MemoryStream(imagem));
-                                    gif.SetAbsolutePosition(x, y - 50);
-                                    gif.ScaleAbsolute(100, 70);
+                                    img = iTextSharp.text.Image.GetInstance(new MemoryStream(imagem));
+                                    img.SetAbsolutePosition(x, y - 50);
+                                    img.ScaleAbsolute(100, 70);
                                 }
 
                                 paginas++;
                                 BaseColor gris = new BaseColor(97, 123, 149);                               
                                 stamper.InsertPage(paginas, r);
                                 PdfContentByte cb = stamper.GetOverContent(paginas);
-                                if (gif != null)
+                                if (img != null)
                                 {
-                                    cb.AddImage(gif);
+                                    cb.AddImage(img);
                                 }
 
-                                Image tinta = new BarcodeQRCode(Constants.url_validation + "?txtChave=" + anexo_chave, 100, 100, null).GetImage();
-                                tinta.ScaleAbsolute(70, 70);
-                                tinta.SetAbsolutePosition(r.Width - x - 70, y - 50);
-                                cb.AddImage(tinta);
+                                Image qrCode = new BarcodeQRCode(Constants.url_validation + "?txtChave=" + anexo_chave, 100, 100, null).GetImage();
+                                qrCode.ScaleAbsolute(70, 70);
+                                qrCode.SetAbsolutePosition(r.Width - x - 70, y - 50);
+                                cb.AddImage(qrCode);
 
                                 cb.BeginText();
                                 cb.SetFontAndSize(bf, 12);
@@ -284,7 +284,7 @@ namespace PDFManager
                                 cb.Stroke();
 
 
-                                float mov = 15; int pag = 0;
+                                float bottomMargin = 15; int rotation = 0;
                                 for (int k = 1; k <= paginas; ++k)
                                 {
                                     PdfContentByte over = stamper.GetOverContent(k);
@@ -293,7 +293,7 @@ namespace PDFManager
                                     over.BeginText();
                                     over.SetFontAndSize(bf, 6);
                                     string text = "Pág. " + k.ToString() + "/" + paginas.ToString();
-                                    over.ShowTextAligned(PdfContentByte.ALIGN_LEFT, text, x, mov, pag);
+                                    over.ShowTextAligned(PdfContentByte.ALIGN_LEFT, text, x, bottomMargin, rotation);
                                     over.EndText();
                                 }
                             }
@@ -303,23 +303,23 @@ namespace PDFManager
                             // Uses the same slot arithmetic as SignPdfCert, so key and certificate
                             // signatures share the same vertical layout.
                             assinaturas = assinaturas == 0 ? 1 : assinaturas + 1;
-                            float mult = 40;                        
+                            float signatureHeight = 40;                        
                             y = y - 60;
-                            y = y - assinaturas * mult;
+                            y = y - assinaturas * signatureHeight;
                             if (assinaturas > 1)
                             {
                                 y = y - assinaturas * 10;
                             }
                             // Text is written on the last page, which is the inserted page when
                             // nova_pagina is true.
-                            PdfContentByte over15 = stamper.GetOverContent(paginas);
-                            over15.BeginText();
-                            over15.SetFontAndSize(bf, 9);
-                            over15.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Assinado com chave de acesso de ", x, y, 0);
-                            over15.ShowTextAligned(PdfContentByte.ALIGN_LEFT, usuario_nome + " " + usuario, x, y - 10, 0);
-                            over15.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave de Acesso: " + chave, x, y - 20, 0);
-                            over15.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data da Chave: " + chave_data, x, y - 30, 0);
-                            over15.EndText();                   
+                            PdfContentByte signatureContent = stamper.GetOverContent(paginas);
+                            signatureContent.BeginText();
+                            signatureContent.SetFontAndSize(bf, 9);
+                            signatureContent.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Assinado com chave de acesso de ", x, y, 0);
+                            signatureContent.ShowTextAligned(PdfContentByte.ALIGN_LEFT, usuario_nome + " " + usuario, x, y - 10, 0);
+                            signatureContent.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave de Acesso: " + chave, x, y - 20, 0);
+                            signatureContent.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data da Chave: " + chave_data, x, y - 30, 0);
+                            signatureContent.EndText();                   
                         }
                         finally
                         {
